@@ -1,5 +1,4 @@
 using System.Net;
-using BrariVel.Core.ApiModels;
 
 namespace BrariVel.Core.Api;
 

@@ -27,3 +27,5 @@ public sealed class OfflineException : Exception
     /// </summary>
     public OfflineException(string message, Exception? inner = null) : base(message, inner) { }
 }
+
+public enum LinkPollStatus { Pending, Approved, Expired }

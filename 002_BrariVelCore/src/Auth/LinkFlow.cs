@@ -107,3 +107,5 @@ public sealed class LinkFlow
         Process.Start(info)?.Dispose();
     }
 }
+
+public enum LinkResult { Approved, Expired, Cancelled }

@@ -29,3 +29,15 @@ public sealed record SyncCounts(
     int Failed,
     int Skipped,
     long? LastDoneUtc);
+
+/// <summary>
+/// A file found in a watched folder; the sha and the cache copy are known only once it is read.
+/// </summary>
+public sealed record FileEntry(
+    string SyncId,
+    string EventId,
+    string Path,
+    long FileSize,
+    long MtimeUtc,
+    string? Sha256 = null,
+    string? SnapshotPath = null);

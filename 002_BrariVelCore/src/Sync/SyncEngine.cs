@@ -4,6 +4,12 @@ using BrariVel.Core.Imaging;
 
 namespace BrariVel.Core.Sync;
 
+/// <summary>Turns a photo file into what is uploaded; tests can hand in their own.</summary>
+public interface IPhotoProcessor
+{
+    ProcessedPhoto Process(string path, int maxLongEdge);
+}
+
 public sealed class DefaultPhotoProcessor : IPhotoProcessor
 {
     /// <summary>
@@ -25,8 +31,8 @@ public sealed class SyncBlockedEventArgs(string syncId, string reason) : EventAr
 /// <summary>
 /// Carries one status per sync together with a single offline flag for all of them.
 /// </summary>
-public sealed class SyncStatusEventArgs(IReadOnlyList<SyncStatus> syncs, bool isOffline) : EventArgs
+public sealed class SyncStatusEventArgs(IReadOnlyList<SyncView> syncs, bool isOffline) : EventArgs
 {
-    public IReadOnlyList<SyncStatus> Syncs { get; } = syncs;
+    public IReadOnlyList<SyncView> Syncs { get; } = syncs;
     public bool IsOffline { get; } = isOffline;
 }
