@@ -1,3 +1,7 @@
+using BelvinexServer;
+using BrariVel.Core.Api;
+using BrariVel.Core.Auth;
+using Microsoft.AspNetCore.Builder;
 using SkiaSharp;
 
 namespace BrariVel.Core.Tests;
@@ -34,4 +38,48 @@ public static class Support
         for (var i = 0; i < 600 && !condition(); i++) await Task.Delay(50);
         Assert.True(condition());
     }
+}
+
+/// <summary>The stand-in Belvinex server, in process on a free loopback port.</summary>
+public sealed class Stub : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+
+    private Stub(WebApplication app) => _app = app;
+
+    public string Url => _app.Urls.First();
+
+    public static async Task<Stub> StartAsync(params string[] args)
+    {
+        var app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. args]);
+        await app.StartAsync();
+        return new Stub(app);
+    }
+
+    /// <summary>What a person does in the browser: approve the code of the verification URL.</summary>
+    public async Task ApproveAsync(string verificationUrl)
+    {
+        using var http = new HttpClient();
+        var code = new Uri(verificationUrl).Query.Split('=')[1];
+        var answer = await http.PostAsync(Url + "/link/approve", new FormUrlEncodedContent([new("code", code)]));
+        answer.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Signs the store in through the real link flow.</summary>
+    public async Task<LinkResult> SignInAsync(IBelvinexApi api, ITokenStore store)
+    {
+        string? url = null;
+        var flow = new LinkFlow(api, store, u => url = u, (_, ct) => Task.Delay(10, ct));
+        await flow.StartAsync("test");
+        await ApproveAsync(url!);
+        return await flow.WaitForApprovalAsync();
+    }
+
+    public async Task<string> RunPageAsync(string eventId)
+    {
+        using var http = new HttpClient();
+        return await http.GetStringAsync(Url + "/events/" + eventId + "/run");
+    }
+
+    public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }
