@@ -6,12 +6,6 @@ namespace BrariVel.Core.Tests;
 
 public sealed class FolderWatcherTests : IDisposable
 {
-    private static readonly FolderWatcherOptions Short = new()
-    {
-        Readiness = new ReadinessOptions { StableDelay = TimeSpan.FromMilliseconds(300) },
-        RescanInterval = TimeSpan.FromMilliseconds(200),
-    };
-
     private readonly TempDir _dir = new();
     private readonly QueueDb _db;
     private readonly string _folder;
@@ -35,7 +29,7 @@ public sealed class FolderWatcherTests : IDisposable
     [Fact]
     public async Task APhotoBecomesOnePendingRowWithSnapshotAndShaAndOtherFilesAreIgnored()
     {
-        await using var watcher = new FolderWatcher(_sync, _db, Short);
+        await using var watcher = new FolderWatcher(_sync, _db, Support.ShortWatcher);
         watcher.Start();
         Support.WriteImage(Path.Combine(_folder, "a.jpg"), 64, 64);
         Support.WriteImage(Path.Combine(_folder, "b.tmp"), 64, 64);
@@ -57,7 +51,7 @@ public sealed class FolderWatcherTests : IDisposable
     public async Task FilesThereBeforeTheSyncAreSkippedWhenNotUploadingExisting()
     {
         Support.WriteImage(Path.Combine(_folder, "old.jpg"), 64, 64);
-        await using var watcher = new FolderWatcher(_sync, _db, Short);
+        await using var watcher = new FolderWatcher(_sync, _db, Support.ShortWatcher);
 
         watcher.Start(initialScan: true);
         await watcher.RescanNowAsync();
@@ -70,7 +64,7 @@ public sealed class FolderWatcherTests : IDisposable
     [Fact]
     public async Task AGrowingFileIsQueuedOnlyOnceItStops()
     {
-        await using var watcher = new FolderWatcher(_sync, _db, Short);
+        await using var watcher = new FolderWatcher(_sync, _db, Support.ShortWatcher);
         watcher.Start();
         var path = Path.Combine(_folder, "slow.jpg");
         Support.WriteImage(_dir.File("whole.jpg"), 256, 256);

@@ -10,12 +10,6 @@ public sealed class SyncHostTests : IAsyncLifetime
 {
     private const string Gala = "ev-school-gala";
 
-    private static readonly FolderWatcherOptions Short = new()
-    {
-        Readiness = new ReadinessOptions { StableDelay = TimeSpan.FromMilliseconds(200) },
-        RescanInterval = TimeSpan.FromMilliseconds(200),
-    };
-
     private readonly TempDir _dir = new();
     private readonly AppPaths _paths;
     private readonly DpapiTokenStore _tokens;
@@ -53,7 +47,7 @@ public sealed class SyncHostTests : IAsyncLifetime
         settings.ServerUrl = serverUrl;
         _api = new BelvinexApiClient(settings.ServerUrl, _tokens);
         _db = new QueueDb(_paths);
-        _host = new SyncHost(_paths, settings, _tokens, _api, _db, Short);
+        _host = new SyncHost(_paths, settings, _tokens, _api, _db, Support.ShortWatcher);
     }
 
     private string NewFolder() => Directory.CreateDirectory(_dir.File(Guid.NewGuid().ToString("N"))).FullName;

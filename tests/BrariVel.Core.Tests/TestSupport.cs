@@ -1,6 +1,7 @@
 using BelvinexServer;
 using BrariVel.Core.Api;
 using BrariVel.Core.Auth;
+using BrariVel.Core.Sync;
 using Microsoft.AspNetCore.Builder;
 using SkiaSharp;
 
@@ -22,6 +23,13 @@ public sealed class TempDir : IDisposable
 
 public static class Support
 {
+    /// <summary>Watcher timings short enough for tests, still well above the writes' pace.</summary>
+    public static readonly FolderWatcherOptions ShortWatcher = new()
+    {
+        Readiness = new ReadinessOptions { StableDelay = TimeSpan.FromMilliseconds(300) },
+        RescanInterval = TimeSpan.FromMilliseconds(200),
+    };
+
     /// <summary>Writes an image of one random colour, so every call gives new content.</summary>
     public static void WriteImage(string path, int width, int height,
         SKEncodedImageFormat format = SKEncodedImageFormat.Jpeg)
