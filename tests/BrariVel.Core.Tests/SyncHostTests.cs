@@ -33,7 +33,7 @@ public sealed class SyncHostTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        await _host.DisposeAsync();
+        _host.Dispose();
         _db.Dispose();
         _api.Dispose();
         await _stub.DisposeAsync();
@@ -184,7 +184,7 @@ public sealed class SyncHostTests : IAsyncLifetime
     public async Task WithNoServerTheHostIsOfflineAndPhotosWait()
     {
         var url = _stub.Url;
-        await _host.DisposeAsync();
+        _host.Dispose();
         _db.Dispose();
         _api.Dispose();
         await _stub.DisposeAsync();

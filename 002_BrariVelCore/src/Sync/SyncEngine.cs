@@ -44,7 +44,7 @@ public sealed class SyncStatusEventArgs(IReadOnlyList<SyncView> syncs, bool isOf
 /// The upload worker: claims one due queue row at a time, shrinks the photo and uploads it to its
 /// event, and sorts each failure into done, retry later, blocked, signed out or failed for good.
 /// </summary>
-public sealed class SyncEngine : IAsyncDisposable
+public sealed class SyncEngine
 {
     private const int MaxAttempts = 8;
     private static readonly TimeSpan FirstBackoff = TimeSpan.FromSeconds(30);
@@ -120,8 +120,6 @@ public sealed class SyncEngine : IAsyncDisposable
         await loop!.ConfigureAwait(false);
         cts.Dispose();
     }
-
-    public async ValueTask DisposeAsync() => await StopAsync().ConfigureAwait(false);
 
     private long Now => _clock.GetUtcNow().ToUnixTimeMilliseconds();
 

@@ -10,7 +10,7 @@ namespace BrariVel.Core.Sync;
 /// Joins the parts: the settings, the token store, the API, the queue, one FolderWatcher per sync
 /// and the upload engine. Every change to the syncs is saved at once.
 /// </summary>
-public sealed class SyncHost : IDisposable, IAsyncDisposable
+public sealed class SyncHost : IDisposable
 {
     private readonly AppPaths _paths;
     private readonly QueueDb _db;
@@ -155,8 +155,6 @@ public sealed class SyncHost : IDisposable, IAsyncDisposable
     }
 
     public void Dispose() => StopAsync().GetAwaiter().GetResult();
-
-    public async ValueTask DisposeAsync() => await StopAsync().ConfigureAwait(false);
 
     private IReadOnlyCollection<string> PausedSyncIds()
     {
