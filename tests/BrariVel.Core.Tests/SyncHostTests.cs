@@ -197,6 +197,11 @@ public sealed class SyncHostTests : IAsyncLifetime
         await Support.Until(() => _host.IsOffline);
         Assert.Equal((1, 0), (View(id).Counts.Pending, View(id).Counts.Failed));
         Assert.Equal(SyncPill.Offline, Pill(id));
+
+        // With the waiting photo's sync paused, no upload is left to clear the flag.
+        _host.PauseSync(id);
+        _stub = await Stub.StartAsync("--urls", url);
+        await Support.Until(() => !_host.IsOffline);
     }
 
     [Fact]

@@ -130,7 +130,16 @@ public sealed class SyncEngine
             var item = _db.ClaimNextDue(Now, _pausedSyncIds(), (long)MaxBackoff.TotalMilliseconds);
             if (item is null)
             {
-                try { await _wake.WaitAsync(IdleWait, ct).ConfigureAwait(false); }
+                try
+                {
+                    await _wake.WaitAsync(IdleWait, ct).ConfigureAwait(false);
+                    // The rows that failed offline may be paused or gone, so no upload would clear the flag.
+                    if (_offline && await _api.CheckConnectivityAsync(ct).ConfigureAwait(false))
+                    {
+                        _offline = false;
+                        RaiseChanged();
+                    }
+                }
                 catch (OperationCanceledException) { return; }
                 continue;
             }
