@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace BrariVel.Core.Sync;
 
-/// <summary>Turns a photo file into what is uploaded; tests can hand in their own.</summary>
+/// <summary>Turns a photo file into what is uploaded.</summary>
 public interface IPhotoProcessor
 {
     ProcessedPhoto Process(string path, int maxLongEdge);
@@ -69,13 +69,13 @@ public sealed class SyncEngine
     private volatile bool _offline;
 
     public SyncEngine(QueueDb db, IBelvinexApi api, Func<IReadOnlyCollection<string>> pausedSyncIds,
-        Func<int> maxLongEdge, IPhotoProcessor? processor = null, ILogger? logger = null, TimeProvider? clock = null)
+        Func<int> maxLongEdge, ILogger? logger = null, TimeProvider? clock = null)
     {
         _db = db;
         _api = api;
         _pausedSyncIds = pausedSyncIds;
         _maxLongEdge = maxLongEdge;
-        _processor = processor ?? DefaultPhotoProcessor.Instance;
+        _processor = DefaultPhotoProcessor.Instance;
         _log = logger;
         _clock = clock ?? TimeProvider.System;
     }
