@@ -3,18 +3,18 @@ using System.Security.Cryptography;
 namespace BrariVel.Core.Sync;
 
 /// <summary>
-/// Streams one shared-readable snapshot of a remote PUBG file to a local cache path so the game holding its write
-/// lock elsewhere doesn't fail the sync, and the merge always reads a stable local file (SPEC §11.5, §11.1). One
+/// Streams one shared-readable snapshot of a source photo to a local cache path so the program holding its write
+/// lock elsewhere doesn't fail the sync, and the upload always reads a stable local file. One
 /// streaming pass computes both the snapshot bytes and their SHA-256 hash; an inert, deterministic leaf.
 /// </summary>
 public static class SnapshotCache
 {
     /// <summary>
-    /// Streams <paramref name="source"/> (the remote PUBG file, opened shared-readable) to a cache file named by
+    /// Streams <paramref name="source"/> (the source photo, opened shared-readable) to a cache file named by
     /// a fresh GUID (extension preserved) under <paramref name="cacheDir"/>, hashing in the same pass, then
     /// compares the remote size and last-write ticks before and after the copy: if either changed, or the byte
     /// count read differs from the captured size, it deletes the temp and returns <see langword="null"/> ("shifted
-    /// during copy", SPEC §11.5) rather than reporting a concurrent edit. Returns <see langword="null"/> (leaving
+    /// during copy") rather than reporting a concurrent edit. Returns <see langword="null"/> (leaving
     /// nothing behind) on any I/O failure. A vanished or unreadable remote reports as ordinary missing.
     /// <paramref name="afterCopy"/> is an optional test-only hook run after the copy phase, before the shift
     /// re-check, that lets a test rewrite the source and synthesize a genuine mid-copy shift deterministically.
@@ -79,8 +79,8 @@ public static class SnapshotCache
             }
 
             // Precision note: the snapshot's mtime comes from the pre-copy stat, which the restat right after the
-            // copy has just confirmed via NTFS 100 ns ticks (SPEC §2.7). A rewrite that restores size and
-            // last-write ticks but alters content is a sub-tick blind spot (vanishingly rare for PUBG save files).
+            // copy has just confirmed via NTFS 100 ns ticks. A rewrite that restores size and
+            // last-write ticks but alters content is a sub-tick blind spot (vanishingly rare for photo files).
             return new Snapshot(tempPath, sizeBefore, new DateTimeOffset(ticksBefore, TimeSpan.Zero).ToUnixTimeMilliseconds(), hashHex);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -91,7 +91,7 @@ public static class SnapshotCache
     }
 
     /// <summary>Deletes a snapshot temp file by path, swallowing I/O failure so cleanup is opportunistic.
-    /// Accepts a null/empty path so callers that track an optional temp need no prior guard (SPEC §2.1, §11.1).</summary>
+    /// Accepts a null/empty path so callers that track an optional temp need no prior guard.</summary>
     public static void TryDelete(string? path)
     {
         if (string.IsNullOrEmpty(path))
